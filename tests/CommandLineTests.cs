@@ -4,23 +4,16 @@ namespace welvalix.Tests
 {
     public class CommandLineTests
     {
+        // Help exits 0; more than two arguments and an unknown option exit 1.
         [Theory]
-        [InlineData("-h host:1")]
-        [InlineData("--help host:1")]
-        public void HelpShowsTheSyntaxAndExits0WithoutViewer(string arguments)
+        [InlineData("-h host:1", 0)]
+        [InlineData("--help host:1", 0)]
+        [InlineData("--verbose host:1 host:2", 1)]
+        [InlineData("-x", 1)]
+        public void HelpAndBadCommandLinesShowABoxAndStartNoViewer(string arguments, int exitCode)
         {
             using (Launcher launcher = new Launcher()) {
-                Assert.Empty(launcher.Run(0, true, arguments));
-            }
-        }
-
-        [Theory]
-        [InlineData("--verbose host:1 host:2")]
-        [InlineData("-x")]
-        public void BadCommandLineShowsAnErrorAndExits1WithoutViewer(string arguments)
-        {
-            using (Launcher launcher = new Launcher()) {
-                Assert.Empty(launcher.Run(1, true, arguments));
+                Assert.Empty(launcher.Run(exitCode, true, arguments));
             }
         }
     }
