@@ -166,7 +166,8 @@ namespace welvalix
             StringBuilder buffer = new StringBuilder(255);
             // An absent key or section returns the empty default, so callers test with
             // IsNullOrEmpty rather than null. Values longer than 254 characters are truncated.
-            GetPrivateProfileString(Section, Key, "", buffer, 255, VNC_FILE);
+            // The full path keeps the profile API from looking for a relative name in the Windows folder.
+            GetPrivateProfileString(Section, Key, "", buffer, 255, Path.GetFullPath(VNC_FILE));
             return buffer.ToString();
         }
 

@@ -4,6 +4,8 @@
  * It reads the profile (INI) file, finds [Section] and then Key= in it, names compared ignoring case,
  * and copies the value with its outer blanks removed, or the default where the file, section or key
  * is missing, into the buffer: at most size-1 characters and a closing NUL. Returns the count copied.
+ * As in Windows, a file name that isn't a full path is looked for in the Windows folder; there is none
+ * here, so such a file reads as missing.
  */
 #include <ctype.h>
 #include <stdio.h>
@@ -34,7 +36,7 @@ unsigned int GetPrivateProfileString(const char *section, const char *key, const
     char line[4096], *name, *end;
     int inSection = 0;
     unsigned int count;
-    FILE *f = fopen(file, "r");
+    FILE *f = file[0] == '/' ? fopen(file, "r") : NULL;
 
     while (f != NULL && fgets(line, sizeof line, f) != NULL) {
         name = trim(line);

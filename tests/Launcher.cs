@@ -40,6 +40,7 @@ namespace welvalix.Tests
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "welvalix.exe") + "\" " + arguments);
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
+            info.WorkingDirectory = Dir;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Stubs, "kernel32.so");
             info.EnvironmentVariables["Path"] = "inherited";
