@@ -221,7 +221,12 @@ namespace welvalix
                 ProcessInfo.Arguments += " \"" + DCV_SERVER.Replace("\"", "").TrimEnd('\\') + "\"";
             }
 
-            Process.Start(ProcessInfo);
+            try {
+                Process.Start(ProcessInfo);
+            } catch (Exception e) {
+                BoxError("Cannot start VNC Viewer:\n" + VNC_VIEWER + "\n\n" + e.Message);
+                throw;
+            }
         }
 
         public static void Main(string[] args)
@@ -254,8 +259,8 @@ namespace welvalix
                 }
             }
 
-            // The constructor has already shown its own message box before throwing, so the catch
-            // only sets exit code 1.
+            // The constructor and Launch have already shown their own message box before throwing, so
+            // the catch only sets exit code 1.
             try {
                 WelvaLix viewer = new WelvaLix(VNC_FILE, DCV_SERVER, DCV_VERBOSE);
                 viewer.Launch();
