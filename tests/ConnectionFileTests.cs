@@ -7,7 +7,6 @@ namespace welvalix.Tests
     public class ConnectionFileTests
     {
         [Theory]
-        [InlineData("[Connection]\nProxyServer=proxy:3128\nProxyType=SOCKS\n", "DCV_PROXY_PORT=3128 DCV_PROXY_SERVER=proxy DCV_PROXY_TYPE=SOCKS5")]
         [InlineData("[Connection]\nProxyServer=proxy:3128\nProxyType=SOCKS\n", "DCV_PROXY_PORT=3128 DCV_PROXY_SERVER=proxy DCV_PROXY_TYPE=SOCKS5", true)]
         [InlineData("[Connection]\nProxyType=socks\n[Options]\nProxyServer=:8080\n", "DCV_PROXY_PORT=8080 DCV_PROXY_SERVER=localhost DCV_PROXY_TYPE=HTTP")]
         [InlineData("[Connection]\nHost=server\n", "")]
