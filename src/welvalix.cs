@@ -252,7 +252,7 @@ namespace welvalix
                 } else if (File.Exists(args[i])) {
                         VNC_FILE = args[i];
                 } else if (args[i].StartsWith("-")) {
-                    BoxError("Unkown option:\n" + args[i] + "\n\nSyntax:\nwelvalix\u00A0[-h|--help]\u00A0[--verbose]\u00A0[configfile|server[:display|::port]]");
+                    BoxError("Unkown option:\n" + args[i] + "\n\n" + syntax);
                     Environment.Exit(1);
                 } else {
                     DCV_SERVER = args[i];
